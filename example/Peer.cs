@@ -13,7 +13,7 @@ public sealed class Peer : IDisposable
     readonly NamedPipeServerStream pipe;
     readonly BinaryReader reader;
 
-    // runtime: the 32-bit Mono by default; debug: the PTIC_HLLAPI_DEBUG value, null to leave it unset.
+    // runtime: the 32-bit Mono by default; debug: the PTIC_HLLAPI_DEBUG value, null to unset it.
     public Peer(string? debug = null, string? exe = null, string? runtime = null, bool named = true)
     {
         var name = "hllapi" + Guid.NewGuid().ToString("N");
