@@ -66,16 +66,14 @@ public sealed class Peer : IDisposable
         return ReadInt();
     }
 
-    // Ends the proxy, which never ends by itself, and returns what it wrote to stderr.
+    // Closes the pipe, which ends the proxy, kills a proxy that runs on, and returns its stderr.
     public string Stop()
     {
-        Proxy.Kill();
+        pipe.Dispose();
+        if (!Proxy.WaitForExit(10000))
+            Proxy.Kill();
         return Proxy.StandardError.ReadToEnd();
     }
 
-    public void Dispose()
-    {
-        Stop();
-        pipe.Dispose();
-    }
+    public void Dispose() => Stop();
 }

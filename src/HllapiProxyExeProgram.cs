@@ -69,15 +69,25 @@ namespace HllapiProxyExe
                 client.Flush();
         }
         /// <summary>
-        /// A short read yields 0, so a closed or starved pipe looks like an empty string to
-        /// ReadString.
+        /// Reads until the buffer is full, however many reads the pipe takes to deliver it; a pipe
+        /// that the peer closed throws, which ends the process through the catch in Main.
         /// </summary>
+        private static void ReadAll(NamedPipeClientStream client, byte[] buff)
+        {
+            var read = 0;
+            while (read < buff.Length)
+            {
+                var got = client.Read(buff, read, buff.Length - read);
+                if (got == 0)
+                    throw new EndOfStreamException();
+                read += got;
+            }
+        }
         private static int ReadInt(NamedPipeClientStream client)
         {
             var msgLengthBuff = BitConverter.GetBytes(0u);
-            if (client.Read(msgLengthBuff, 0, msgLengthBuff.Length) == msgLengthBuff.Length)
-                return BitConverter.ToInt32(msgLengthBuff, 0);
-            return 0;
+            ReadAll(client, msgLengthBuff);
+            return BitConverter.ToInt32(msgLengthBuff, 0);
         }
         private static string ReadString(NamedPipeClientStream client)
         {
@@ -86,9 +96,8 @@ namespace HllapiProxyExe
             if (msgLength == 0)
                 return string.Empty;
             var msgBuff = new byte[msgLength];
-            if (client.Read(msgBuff, 0, msgLength) == msgLength)
-                return Encoding.UTF8.GetString(msgBuff);
-            return string.Empty;
+            ReadAll(client, msgBuff);
+            return Encoding.UTF8.GetString(msgBuff);
         }
 
         const string InternalTestPrefix = "InternalTest ";

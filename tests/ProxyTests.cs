@@ -17,6 +17,8 @@ public class ProxyTests
         Assert.Equal(("A: one", 0), peer.Command("one", 80));
         Assert.Equal(("A: two words", 0), peer.Command("two words", 80));
         Assert.Equal(0, peer.Disconnect());
+        peer.Stop();
+        Assert.Equal(0, peer.Proxy.ExitCode);
     }
 
     [Fact]
@@ -25,6 +27,11 @@ public class ProxyTests
         using var peer = new Peer();
         peer.Hello();
         Assert.Equal(("abc", 0), peer.Command("InternalTest abc", 80));
+        // A long command reaches the proxy in several reads; read out of step, both sides may block.
+        var text = new string('a', 1 << 20);
+        var echo = Task.Run(() => peer.Command("InternalTest " + text, text.Length));
+        Assert.True(echo.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal((text, 0), echo.Result);
     }
 
     [Fact]
