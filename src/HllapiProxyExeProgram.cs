@@ -126,7 +126,7 @@ namespace HllapiProxyExe
                     client.Connect();
 
                     // The "hello" handshake is the first message the peer reads after connecting.
-                    Send(client, "hello", true, int.MaxValue);
+                    Send(client, "hello", true);
 
                     while (true)
                     {
